@@ -232,7 +232,7 @@ namespace IntactVisionServer.ConService
             CallBack(proxy =>
             {
                 proxy.NotifyCameraFree(cameraName);
-            }, RegisterableEvents.CameraFree);
+            }, RegisterableEvents.RegisterableEventsNotifyCameraFree);
             Console.WriteLine("</OnNotifyCameraFree>");
         }
 
@@ -242,7 +242,7 @@ namespace IntactVisionServer.ConService
             CallBack(proxy =>
             {
                 proxy.NotifyNewResult(resultId, imageProcessorId);
-            }, RegisterableEvents.NewResult);
+            }, RegisterableEvents.RegisterableEventsNotifyNewResult);
             Console.WriteLine("</OnNotifyNewResult>");
         }
 
@@ -252,7 +252,7 @@ namespace IntactVisionServer.ConService
             CallBack(proxy =>
             {
                 proxy.NotifyImageProcessingSuspended(groupId);
-            }, RegisterableEvents.ImageProcessingState);
+            }, RegisterableEvents.RegisterableEventsNotifyImageProcessingSuspendedOrResumes);
             Console.WriteLine("</OnNotifyImageProcessingSuspended>");
         }
 
@@ -262,7 +262,7 @@ namespace IntactVisionServer.ConService
             CallBack(proxy =>
             {
                 proxy.NotifyImageProcessingResumed(groupId);
-            }, RegisterableEvents.ImageProcessingState);
+            }, RegisterableEvents.RegisterableEventsNotifyImageProcessingSuspendedOrResumes);
             Console.WriteLine("</OnNotifyImageProcessingResumed>");
         }
 
