@@ -113,6 +113,7 @@ namespace IntactVisionServer.ConService
         /// </summary>
         static void Main(string[] args)
         {
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             try
             {
                 Console.WriteLine("IntactVisionServer.ConService");

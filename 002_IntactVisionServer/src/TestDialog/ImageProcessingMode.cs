@@ -85,9 +85,7 @@ namespace IntactVisionServer.TestDialog
 
         public void StopAcquisition()
         {
-            // Only a positive id counts as an open group here, while StartAcquisition treats any
-            // id of 0 or more as open.
-            if (groupId > 0)
+            if (groupId >= 0)
             {
                 IntactVisionServerInterop.IntactVisionServer.StopImageProcessing(groupId);
             }

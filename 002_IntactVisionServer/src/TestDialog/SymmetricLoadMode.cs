@@ -35,9 +35,7 @@ namespace IntactVisionServer.TestDialog
         {
             ControlledByPLC = false;
             MainWindow = mainWindow;
-            // Site is left null even though one is passed in, so event binding, StartPressure(0.0)
-            // and NextPosition are all skipped while the null checks hold.
-            Site = null;
+            Site = intact;
         }
 
         public void Initialize()
@@ -104,9 +102,7 @@ namespace IntactVisionServer.TestDialog
 
         public void StopAcquisition()
         {
-            // Only a positive id counts as an open group here, while StartAcquisition treats any
-            // id of 0 or more as open.
-            if (groupId > 0)
+            if (groupId >= 0)
             {
                 MainWindow.ShowText("  Calling StopImageProcessing");
                 IntactVisionServerInterop.IntactVisionServer.StopImageProcessing(groupId);
@@ -115,7 +111,7 @@ namespace IntactVisionServer.TestDialog
 
         public void SuspendAcquisition()
         {
-            if (groupId > 0)
+            if (groupId >= 0)
             {
                 MainWindow.ShowText("  Calling SuspendImageProcessing");
                 IntactVisionServerInterop.IntactVisionServer.SuspendImageProcessing(groupId);
@@ -124,7 +120,7 @@ namespace IntactVisionServer.TestDialog
 
         public void ResumeAcquisition()
         {
-            if (groupId > 0)
+            if (groupId >= 0)
             {
                 MainWindow.ShowText("  Calling ResumeImageProcessing");
                 IntactVisionServerInterop.IntactVisionServer.ResumeImageProcessing(groupId);

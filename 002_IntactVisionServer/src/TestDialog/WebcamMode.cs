@@ -65,8 +65,6 @@ namespace IntactVisionServer.TestDialog
                         image.Source = bi;
                     }
                 });
-            // StopAcquisition needs both fields and throws NullReferenceException if it is called
-            // before any start.
             ctsSystem = new CancellationTokenSource();
             loop = SystemLoop(new TaskParameters()
             {
@@ -85,8 +83,8 @@ namespace IntactVisionServer.TestDialog
             // throws and the error is swallowed.
             try
             {
-                ctsSystem.Cancel();
-                loop.Wait();
+                ctsSystem?.Cancel();
+                loop?.Wait();
             }
             catch (AggregateException) { }
             catch (TaskCanceledException) { };
