@@ -261,7 +261,7 @@ namespace IntactVisionServerInterop
             }
             int frame = FrameIndex(cameraStart);
             image = Bmp(Frame(cameraName, frame));
-            actualTimeStamp = cameraStart + TimeSpan.FromTicks(FramePeriod.Ticks * frame);
+            actualTimeStamp = FrameTime(cameraStart, frame);
         }
 
         public static void GetResult(int resultId, out byte[] videoImage, out byte[] resultImage, out double[] anomalies, out DateTime timeStamp)
@@ -349,6 +349,14 @@ namespace IntactVisionServerInterop
         }
 
         /// <summary>
+        /// Time stamp of a frame of a camera started at cameraStart.
+        /// </summary>
+        private static DateTime FrameTime(DateTime cameraStart, int frame)
+        {
+            return cameraStart + TimeSpan.FromTicks(FramePeriod.Ticks * frame);
+        }
+
+        /// <summary>
         /// Adds the frames taken since the processor was started or resumed.
         /// </summary>
         private static void TakeFrames(ImageProcessor processor)
@@ -382,7 +390,7 @@ namespace IntactVisionServerInterop
                 VideoImage = Bmp(frame),
                 ResultImage = Bmp(difference),
                 Anomalies = anomalies,
-                TimeStamp = processor.CameraStart + TimeSpan.FromTicks(FramePeriod.Ticks * processor.Frames.Last())
+                TimeStamp = FrameTime(processor.CameraStart, processor.Frames.Last())
             };
         }
 
