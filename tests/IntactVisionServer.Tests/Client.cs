@@ -94,6 +94,7 @@ namespace IntactVisionServer.Tests
             Server.StartImageProcessing(groupId);
             Thread.Sleep(100);
             Server.SuspendImageProcessing(groupId);
+            WaitUntil(n => n.Contains("Suspended " + groupId));
             Server.ResumeImageProcessing(groupId);
             Server.StopImageProcessing(groupId);
             List<string> arrived = WaitUntil(n => NewResults(n).ContainsKey(imageProcessorId) && n.Contains("CameraFree " + cameraName)
