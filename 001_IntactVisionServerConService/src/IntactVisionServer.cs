@@ -286,23 +286,23 @@ namespace IntactVisionServer.ConService
                         {
                             var remoteAddress = new EndpointAddress(endpoint.EndpointAddress);
 
-                            try
+                            Task.Run(() =>
                             {
-                                Task.Run(() =>
+                                try
                                 {
                                     using (var proxy = new IntactVisionServerCallbackProxy(WcfParameters.ConnectionParameters.CreateBinding(), remoteAddress))
                                     {
                                         callback(proxy);
                                     }
-                                });
-                            }
-                            catch (Exception)
-                            {
-                                lock (RegisteredEndpoints)
-                                {
-                                    RegisteredEndpoints.RemoveWhere(x=>x.EndpointAddress == endpoint.EndpointAddress);
                                 }
-                            }
+                                catch (Exception)
+                                {
+                                    lock (RegisteredEndpoints)
+                                    {
+                                        RegisteredEndpoints.RemoveWhere(x=>x.EndpointAddress == endpoint.EndpointAddress);
+                                    }
+                                }
+                            });
                         }
                     }
                 }

@@ -74,6 +74,7 @@ namespace IntactVisionServer.ConService
             catch (Exception oException)
             {
                 Trace.TraceEvent(TraceEventType.Error, 0, oException.ToString());
+                throw;
             }
         }
 
@@ -85,7 +86,14 @@ namespace IntactVisionServer.ConService
             Trace.TraceEvent(TraceEventType.Information, 0, "OnStop");
             if (ServiceHost != null)
             {
-                ServiceHost.Close();
+                if (ServiceHost.State == CommunicationState.Faulted)
+                {
+                    ServiceHost.Abort();
+                }
+                else
+                {
+                    ServiceHost.Close();
+                }
                 ServiceHost = null;
             }
 
@@ -126,6 +134,7 @@ namespace IntactVisionServer.ConService
             }
             catch (Exception oException)
             {
+                Console.WriteLine(oException.Message);
                 TraceSource oTrace = new TraceSource(TRACENAME);
                 oTrace.TraceEvent(TraceEventType.Error, 0, oException.ToString());
             }

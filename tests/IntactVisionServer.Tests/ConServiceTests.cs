@@ -188,6 +188,37 @@ namespace IntactVisionServer.Tests
             }
         }
 
+        /// <summary>
+        /// Signs in an endpoint that nothing listens on and lets a run call it back; a client that
+        /// then listens there for no events must get nothing, as the failed callback signed it out.
+        /// </summary>
+        internal static void AssertUnreachableEndpointIsSignedOut(Client witness)
+        {
+            witness.Server.SignIn(new SignInParameters
+            {
+                EndpointAddress = "net.tcp://localhost:" + (CallbackPort + 2) + "/IntactVisionServerCallback",
+                RegisterForEvents = Client.AllEvents
+            });
+            witness.Run("Camera_1");
+            Thread.Sleep(500);
+            using (var revived = new Client(CallbackPort + 2, 0))
+            {
+                witness.Run("Camera_2");
+                Thread.Sleep(300);
+                Assert.Empty(revived.Notifications);
+            }
+        }
+
+        [Fact]
+        public void UnreachableEndpointIsSignedOutByItsFailedCallback()
+        {
+            using (new ConServer())
+            using (var witness = new Client(CallbackPort))
+            {
+                AssertUnreachableEndpointIsSignedOut(witness);
+            }
+        }
+
         [Fact]
         public void ClosedImageProcessorAndGroupCannotBeUsed()
         {
