@@ -165,23 +165,23 @@ namespace IntactVisionServer.WinService
                     if ((registerableEvent & endpoint.RegisterForEvents) != 0)
                     {
                         var endpointAddress = new EndpointAddress(endpoint.EndpointAddress);
-                        try 
-                        { 
-                            Task.Run(() =>
-                            {
+                        Task.Run(() =>
+                        {
+                            try 
+                            { 
                                 using (var callBackProxy = new IntactVisionServerCallbackProxy(ConnectionParameters.CreateBinding(), endpointAddress))
                                 {
                                     action(callBackProxy);
                                 }
-                            });
-                        }
-                        catch (Exception)
-                        {
-                            lock (RegisteredEndpoints)
-                            {
-                                RegisteredEndpoints.RemoveWhere(x => x.EndpointAddress == endpoint.EndpointAddress);
                             }
-                        }
+                            catch (Exception)
+                            {
+                                lock (RegisteredEndpoints)
+                                {
+                                    RegisteredEndpoints.RemoveWhere(x => x.EndpointAddress == endpoint.EndpointAddress);
+                                }
+                            }
+                        });
                     }
                 }
             }

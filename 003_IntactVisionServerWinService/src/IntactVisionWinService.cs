@@ -75,6 +75,7 @@ namespace IntactVisionServer.WinService
             {
                 Trace.TraceEvent(TraceEventType.Error, 0, e.ToString());
                 Trace.Flush();
+                throw;
             }
         }
 
@@ -85,7 +86,14 @@ namespace IntactVisionServer.WinService
 
             if (ServiceHost != null)
             {
-                ServiceHost.Close();
+                if (ServiceHost.State == CommunicationState.Faulted)
+                {
+                    ServiceHost.Abort();
+                }
+                else
+                {
+                    ServiceHost.Close();
+                }
                 ServiceHost = null;
             }
 
