@@ -113,11 +113,11 @@ namespace IntactVisionServer.TestDialog
 
         private void Intact_CyclePositionReached(object sender, EventArgs e)
         {
-            Task.Factory.StartNew(() => 
+            Task.Factory.StartNew(async () => 
             {
                 Site.INTACT1.ResetCyclePositionReachedTrigger();
                 // compensate valve response time
-                Task.Delay(delayBeforeAcquisition).Wait();
+                await Task.Delay(delayBeforeAcquisition);
                 StartAcquisition();
                 Site.INTACT1.StartPressure(50.0);
             },
@@ -138,14 +138,17 @@ namespace IntactVisionServer.TestDialog
             {
                 IntactVisionServerInterop.IntactVisionServer.CloseGroup(groupId);
                 groupId = -1;
+                // The task gets its own copy, as the next cycle clears and fills resultIds.
+                var ids = resultIds.ToArray();
+                results.Clear();
 
                 Task.Factory.StartNew(() =>
                 {
-                    try
+                    // A result that cannot be fetched is reported, and the others are still
+                    // gathered.
+                    foreach (var id in ids)
                     {
-                        // An exception from GetResult stops the loop, and the continuation then
-                        // shows only the results already gathered.
-                        foreach (var id in resultIds)
+                        try
                         {
                             byte[] videoImg;
                             byte[] resultImg;
@@ -163,23 +166,24 @@ namespace IntactVisionServer.TestDialog
                                 TimeStamp = timeStamp
                             };
 
-                            // results is never cleared; a duplicate key throws here and is
-                            // swallowed, ending the loop.
                             results.Add(id, res);
                         }
+                        catch (Exception ex) 
+                        {
+                            Task.Factory.StartNew(() => MainWindow.ShowText("GetResult " + id.Item1 + " failed: " + ex.Message),
+                                CancellationToken.None, TaskCreationOptions.None, mainTaskScheduler);
+                        }
                     }
-                    catch (Exception ex) 
-                    { }
                 }).ContinueWith((x) =>
                 {
-                    try
+                    foreach (var id in results.Keys)
                     {
-                        foreach (var id in results.Keys)
+                        try
                         {
                             var res = results[id];
                             BitmapImage resultImage = null;
-                            // A null image array makes the MemoryStream constructor throw, which
-                            // the catch below swallows, so the remaining cameras are not shown.
+                            // A null image array makes the MemoryStream constructor throw; the
+                            // catch below reports it, and the remaining cameras are still shown.
                             using (var stream = new MemoryStream(res.ResultImage))
                             {
                                 resultImage = new BitmapImage();
@@ -209,9 +213,11 @@ namespace IntactVisionServer.TestDialog
                                 MainWindow.GetVideoImage(id.Item2).Source = videoImage;
                             }
                         }
+                        catch (Exception ex) 
+                        {
+                            MainWindow.ShowText("Result of camera " + id.Item2 + " not shown: " + ex.Message);
+                        }
                     }
-                    catch (Exception ex) 
-                    { }
                 }, 
                 CancellationToken.None,
                 TaskContinuationOptions.None,

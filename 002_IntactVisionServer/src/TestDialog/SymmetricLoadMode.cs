@@ -134,9 +134,9 @@ namespace IntactVisionServer.TestDialog
 
         private void Intact_CyclePositionReached(object sender, EventArgs e)
         {
-            // Runs on the captured scheduler, so the blocking delay below also blocks that thread
-            // for the configured time.
-            Task.Factory.StartNew(() => 
+            // Runs on the captured scheduler; the delay below is awaited, so that thread stays free
+            // meanwhile.
+            Task.Factory.StartNew(async () => 
             {
                 MainWindow.ShowText(">CyclePositionReached-Handler");
                 ControlledByPLC = true;
@@ -149,7 +149,7 @@ namespace IntactVisionServer.TestDialog
                 MainWindow.ShowText("  Connect"); 
                 MainWindow.ShowText("  Delay");
                 // compensate valve response time
-                Task.Delay(delayBeforeAcquisition).Wait();
+                await Task.Delay(delayBeforeAcquisition);
                 
                 MainWindow.ShowText("  StartAcquisition");
                 // Acquisition starts before pressure is applied, so the frames cover the whole
@@ -217,12 +217,15 @@ namespace IntactVisionServer.TestDialog
             {
                 IntactVisionServerInterop.IntactVisionServer.CloseGroup(groupId);
                 groupId = -1;
+                // The task gets its own copy, as the next cycle clears and fills resultIds.
+                var ids = resultIds.ToArray();
+                results.Clear();
 
                 // Runs on the default scheduler, while the continuation below goes back to the
                 // scheduler current at this call for the WPF work.
                 Task.Factory.StartNew(() =>
                 {
-                    foreach (var id in resultIds)
+                    foreach (var id in ids)
                     {
                         byte[] videoImg;
                         byte[] resultImg;
@@ -240,8 +243,6 @@ namespace IntactVisionServer.TestDialog
                             TimeStamp = timeStamp
                         };
 
-                        // results is never cleared, so a second cycle with the same result id and
-                        // camera throws ArgumentException.
                         results.Add(id, res);
                     }
                 }).ContinueWith((x) =>

@@ -134,8 +134,15 @@ namespace IntactVisionServer.TestDialog
                         }
                     }
                 }
-                catch (Exception)
-                { }
+                catch (Exception e)
+                {
+                    // Cancelling ends the loop here too; any other error is shown, as polling stops.
+                    if (!parameters.CancellationToken.IsCancellationRequested)
+                    {
+                        Task.Factory.StartNew(() => MainWindow.ShowText("Webcam polling stopped: " + e.Message),
+                            CancellationToken.None, TaskCreationOptions.None, mainTaskScheduler);
+                    }
+                }
             },
             parameters,
             parameters.CancellationToken);
