@@ -23,13 +23,13 @@ namespace IntactVisionServer.Tests
         private readonly List<string> notifications = new List<string>();
         private readonly ServiceHost callbackHost;
 
-        public Client(int callbackPort, RegisterableEvents events = AllEvents)
+        public Client(int callbackPort, RegisterableEvents events = AllEvents, IIntactVisionServer server = null)
         {
             EndpointAddress = "net.tcp://localhost:" + callbackPort + "/IntactVisionServerCallback";
             callbackHost = new ServiceHost(this);
             callbackHost.AddServiceEndpoint(typeof(IIntactVisionServerCallback), ConnectionParameters.CreateBinding(), EndpointAddress);
             callbackHost.Open();
-            Server = ConServer.Connect();
+            Server = server ?? ConServer.Connect();
             SignIn(events);
         }
 

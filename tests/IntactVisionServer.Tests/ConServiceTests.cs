@@ -189,21 +189,31 @@ namespace IntactVisionServer.Tests
         }
 
         /// <summary>
-        /// Signs in an endpoint that nothing listens on and lets a run call it back; a client that
-        /// then listens there for no events must get nothing, as the failed callback signed it out.
+        /// Signs in an endpoint that nothing listens on and lets a suspend call it back; a client
+        /// that then listens there for no events must get nothing of the resume, as the failed
+        /// callback signed the endpoint out. One callback a client at a time, as Mono's net.tcp can
+        /// lose one of several that arrive at once; each server's test takes a port of its own, and
+        /// the client signs in over the witness's channel, as a Mono server can leave a connection
+        /// opened just after its refused callback unanswered.
         /// </summary>
-        internal static void AssertUnreachableEndpointIsSignedOut(Client witness)
+        internal static void AssertUnreachableEndpointIsSignedOut(Client witness, int unreachablePort)
         {
-            witness.Server.SignIn(new SignInParameters
+            IIntactVisionServer server = witness.Server;
+            server.SignIn(new SignInParameters
             {
-                EndpointAddress = "net.tcp://localhost:" + (CallbackPort + 2) + "/IntactVisionServerCallback",
+                EndpointAddress = "net.tcp://localhost:" + unreachablePort + "/IntactVisionServerCallback",
                 RegisterForEvents = Client.AllEvents
             });
-            witness.Run("Camera_1");
+            int groupId = server.CreateGroup();
+            server.AddImageProcessorToGroup(server.CreateImageProcessorForCamera("Camera_2", -1), groupId);
+            server.StartImageProcessing(groupId);
+            server.SuspendImageProcessing(groupId);
+            Assert.Contains("Suspended " + groupId, witness.WaitUntil(n => n.Contains("Suspended " + groupId)));
             Thread.Sleep(500);
-            using (var revived = new Client(CallbackPort + 2, 0))
+            using (var revived = new Client(unreachablePort, 0, server))
             {
-                witness.Run("Camera_2");
+                server.ResumeImageProcessing(groupId);
+                Assert.Contains("Resumed " + groupId, witness.WaitUntil(n => n.Contains("Resumed " + groupId)));
                 Thread.Sleep(300);
                 Assert.Empty(revived.Notifications);
             }
@@ -215,7 +225,7 @@ namespace IntactVisionServer.Tests
             using (new ConServer())
             using (var witness = new Client(CallbackPort))
             {
-                AssertUnreachableEndpointIsSignedOut(witness);
+                AssertUnreachableEndpointIsSignedOut(witness, CallbackPort + 2);
             }
         }
 

@@ -26,7 +26,7 @@ namespace IntactVisionServer.Tests
             {
                 int resultId = client.Run("Camera_1");
                 ConServiceTests.AssertBmp(client.Server.GetResult(resultId).VideoImage);
-                ConServiceTests.AssertUnreachableEndpointIsSignedOut(client);
+                ConServiceTests.AssertUnreachableEndpointIsSignedOut(client, 8735);
             }
         }
     }
