@@ -25,12 +25,17 @@ namespace IntactVisionServer.Tests
 
         public Client(int callbackPort, RegisterableEvents events = AllEvents, IIntactVisionServer server = null)
         {
-            EndpointAddress = "net.tcp://localhost:" + callbackPort + "/IntactVisionServerCallback";
+            EndpointAddress = CallbackAddress(callbackPort);
             callbackHost = new ServiceHost(this);
             callbackHost.AddServiceEndpoint(typeof(IIntactVisionServerCallback), ConnectionParameters.CreateBinding(), EndpointAddress);
             callbackHost.Open();
             Server = server ?? ConServer.Connect();
             SignIn(events);
+        }
+
+        public static string CallbackAddress(int callbackPort)
+        {
+            return "net.tcp://localhost:" + callbackPort + "/IntactVisionServerCallback";
         }
 
         public IIntactVisionServer Server { get; }

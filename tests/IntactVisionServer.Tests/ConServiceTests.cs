@@ -201,7 +201,7 @@ namespace IntactVisionServer.Tests
             IIntactVisionServer server = witness.Server;
             server.SignIn(new SignInParameters
             {
-                EndpointAddress = "net.tcp://localhost:" + unreachablePort + "/IntactVisionServerCallback",
+                EndpointAddress = Client.CallbackAddress(unreachablePort),
                 RegisterForEvents = Client.AllEvents
             });
             int groupId = server.CreateGroup();
