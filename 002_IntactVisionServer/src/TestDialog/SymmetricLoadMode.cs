@@ -227,61 +227,76 @@ namespace IntactVisionServer.TestDialog
                 {
                     foreach (var id in ids)
                     {
-                        byte[] videoImg;
-                        byte[] resultImg;
-                        double[] anomalies;
-                        DateTime timeStamp;
-
-                        IntactVisionServerInterop.IntactVisionServer.GetResult(id.Item1,
-                            out videoImg, out resultImg, out anomalies, out timeStamp);
-
-                        IntactVisionResult res = new IntactVisionResult()
+                        try
                         {
-                            VideoImage = videoImg,
-                            ResultImage = resultImg,
-                            Anomalies = anomalies,
-                            TimeStamp = timeStamp
-                        };
+                            byte[] videoImg;
+                            byte[] resultImg;
+                            double[] anomalies;
+                            DateTime timeStamp;
 
-                        results.Add(id, res);
+                            IntactVisionServerInterop.IntactVisionServer.GetResult(id.Item1,
+                                out videoImg, out resultImg, out anomalies, out timeStamp);
+
+                            IntactVisionResult res = new IntactVisionResult()
+                            {
+                                VideoImage = videoImg,
+                                ResultImage = resultImg,
+                                Anomalies = anomalies,
+                                TimeStamp = timeStamp
+                            };
+
+                            results.Add(id, res);
+                        }
+                        catch (Exception ex) 
+                        {
+                            Task.Factory.StartNew(() => MainWindow.ShowText("GetResult " + id.Item1 + " failed: " + ex.Message),
+                                CancellationToken.None, TaskCreationOptions.None, mainTaskScheduler);
+                        }
                     }
                 }).ContinueWith((x) =>
                 {
                     foreach (var id in results.Keys)
                     {
-                        var res = results[id];
-                        BitmapImage resultImage = null;
-                        using (var stream = new MemoryStream(res.ResultImage))
+                        try
                         {
-                            resultImage = new BitmapImage();
-                            resultImage.BeginInit();
-                            resultImage.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
-                            // OnLoad decodes the whole image during EndInit, which lets the stream
-                            // be disposed right after.
-                            resultImage.CacheOption = BitmapCacheOption.OnLoad;
-                            resultImage.UriSource = null;
-                            resultImage.StreamSource = stream;
-                            resultImage.EndInit();
-                        }
+                            var res = results[id];
+                            BitmapImage resultImage = null;
+                            using (var stream = new MemoryStream(res.ResultImage))
+                            {
+                                resultImage = new BitmapImage();
+                                resultImage.BeginInit();
+                                resultImage.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
+                                // OnLoad decodes the whole image during EndInit, which lets the stream
+                                // be disposed right after.
+                                resultImage.CacheOption = BitmapCacheOption.OnLoad;
+                                resultImage.UriSource = null;
+                                resultImage.StreamSource = stream;
+                                resultImage.EndInit();
+                            }
 
-                        BitmapImage videoImage = null;
-                        using (var stream = new MemoryStream(res.VideoImage))
-                        {
-                            videoImage = new BitmapImage();
-                            videoImage.BeginInit();
-                            videoImage.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
-                            videoImage.CacheOption = BitmapCacheOption.OnLoad;
-                            videoImage.UriSource = null;
-                            videoImage.StreamSource = stream;
-                            videoImage.EndInit();
-                        }
+                            BitmapImage videoImage = null;
+                            using (var stream = new MemoryStream(res.VideoImage))
+                            {
+                                videoImage = new BitmapImage();
+                                videoImage.BeginInit();
+                                videoImage.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
+                                videoImage.CacheOption = BitmapCacheOption.OnLoad;
+                                videoImage.UriSource = null;
+                                videoImage.StreamSource = stream;
+                                videoImage.EndInit();
+                            }
 
-                        if (resultImage != null && videoImage != null)
+                            if (resultImage != null && videoImage != null)
+                            {
+                                // Item2 is the camera number, 1 to 10, used to pick the image
+                                // controls.
+                                MainWindow.GetResultImage(id.Item2).Source = resultImage;
+                                MainWindow.GetVideoImage(id.Item2).Source = videoImage;
+                            }
+                        }
+                        catch (Exception ex) 
                         {
-                            // Item2 is the camera number, 1 to 10, used to pick the image
-                            // controls.
-                            MainWindow.GetResultImage(id.Item2).Source = resultImage;
-                            MainWindow.GetVideoImage(id.Item2).Source = videoImage;
+                            MainWindow.ShowText("Result of camera " + id.Item2 + " not shown: " + ex.Message);
                         }
                     }
                 }, 
