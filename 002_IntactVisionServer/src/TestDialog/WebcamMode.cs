@@ -118,18 +118,18 @@ namespace IntactVisionServer.TestDialog
                         //check every camera
                         for (int i = 0; i < taskParameters.Cams.Length; i++)
                         {
-                            byte[] timest;
+                            byte[] image;
                             DateTime recTimeStamp;
                             IntactVisionServerInterop.IntactVisionServer.GetWebcamBuffer("Camera_" + taskParameters.Cams[i],
                                 taskParameters.TimeStamps[i],
-                                out timest,
+                                out image,
                                 out recTimeStamp);
                             // Only strictly newer frames are reported, and the stored time moves
                             // forward, so each frame is shown at most once.
                             if (recTimeStamp > taskParameters.TimeStamps[i])
                             {
                                 taskParameters.TimeStamps[i] = recTimeStamp;
-                                taskParameters.Progress.Report(new Tuple<int, byte[], DateTime>(taskParameters.Cams[i], timest, recTimeStamp));
+                                taskParameters.Progress.Report(new Tuple<int, byte[], DateTime>(taskParameters.Cams[i], image, recTimeStamp));
                             }
                         }
                     }
